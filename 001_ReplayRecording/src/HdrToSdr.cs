@@ -1,0 +1,146 @@
+using System.Runtime.InteropServices;
+using Vortice.Direct3D;
+using Vortice.Direct3D11;
+using static Vortice.Direct3D11.D3D11;
+using Vortice.Mathematics;
+
+namespace Replay.Recording;
+
+// Tone-maps an HDR capture frame down to SDR on the GPU with a single full-screen
+// triangle. The pixel shader gets the SDR white scale, the highlight ceiling taken
+// from the display's peak and a knee through a small constant buffer.
+internal sealed partial class HdrToSdr : IDisposable
+{
+    private readonly Gpu gpu;
+    private readonly ID3D11Multithread multithread;
+    private readonly ID3D11VertexShader vertexShader;
+    private readonly ID3D11PixelShader pixelShader;
+    private readonly ID3D11Buffer constants;
+    private ID3D11Texture2D? output;
+    private ID3D11RenderTargetView? outputView;
+    private ID3D11Texture2D? inputTexture;
+    private ID3D11ShaderResourceView? inputView;
+    private int width, height;
+
+    public HdrToSdr(Gpu gpu)
+    {
+        this.gpu = gpu;
+        multithread = gpu.Device.QueryInterface<ID3D11Multithread>();
+        vertexShader = gpu.Device.CreateVertexShader(Compile("vs", "vs_5_0"));
+        pixelShader = gpu.Device.CreatePixelShader(Compile("ps", "ps_5_0"));
+        // Sixteen bytes holds exactly the four floats Draw writes: the white scale, the highlight
+        // ceiling, the knee, and a zero pad.
+        constants = gpu.Device.CreateBuffer(new BufferDescription(16,
+            BindFlags.ConstantBuffer));
+    }
+
+    // Tone-map the source into a render target the caller owns.
+    public void ConvertInto(ID3D11Texture2D source, ID3D11RenderTargetView targetView,
+        int w, int h, DisplayColor display)
+    {
+        using var view = gpu.Device.CreateShaderResourceView(source);
+        Draw(view, targetView, w, h, display);
+    }
+
+    // Convert the source into the converted texture and return it. The draw is
+    // queued on the same device context as the work that follows, so no CPU sync
+    // is needed.
+    public ID3D11Texture2D Convert(ID3D11Texture2D source, int w, int h, DisplayColor display)
+    {
+        // Rebuild only on the first call or a size change. Otherwise the same output texture is
+        // reused, so callers must finish with the returned texture before the next Convert.
+        if (output is null || w != width || h != height)
+        {
+            // Release the old view before its texture, and both before replacing them, so a resize
+            // does not hold two render targets.
+            outputView?.Dispose();
+            output?.Dispose();
+            output = gpu.Device.CreateTexture2D(new Texture2DDescription
+            {
+                Width = (uint)w, Height = (uint)h, MipLevels = 1, ArraySize = 1,
+                Format = Vortice.DXGI.Format.B8G8R8A8_UNorm,
+                SampleDescription = new(1, 0),
+                Usage = ResourceUsage.Default,
+                BindFlags = BindFlags.ShaderResource | BindFlags.RenderTarget,
+            });
+            outputView = gpu.Device.CreateRenderTargetView(output);
+            width = w; height = h;
+        }
+
+        // The same few source textures keep coming back. Cache the input view (and
+        // a holder reference, so the pointer under it can't be recycled) and rebuild
+        // only when the underlying texture changes, instead of a new view per frame.
+        if (inputView is null || inputTexture is null ||
+            inputTexture.NativePointer != source.NativePointer)
+        {
+            inputView?.Dispose();
+            inputTexture?.Dispose();
+            inputView = gpu.Device.CreateShaderResourceView(source);
+            // The new wrapper takes over this extra reference and releases it on Dispose. The
+            // pointer compared above therefore stays alive and cannot be reused by a different
+            // texture while it is cached.
+            source.AddRef();
+            inputTexture = new ID3D11Texture2D(source.NativePointer);
+        }
+        Draw(inputView!, outputView!, w, h, display);
+        return output;
+    }
+
+    private void Draw(ID3D11ShaderResourceView sourceView,
+        ID3D11RenderTargetView targetView, int w, int h, DisplayColor display)
+    {
+        // Clamped to at least 1 so a zero or missing SDR white level cannot divide by zero.
+        float sdrWhite = Math.Max(1f, display.SdrWhiteNits);
+        Span<float> cb = stackalloc float[4];
+        // Scale from scRGB (1.0 = 80 nits) to SDR white. For example, a 240-nit SDR white gives 80
+        // / 240 ≈ 0.333.
+        cb[0] = 80f / sdrWhite;
+        // Highlight ceiling in SDR-white units, never below 1.23. For example, a 1000-nit peak
+        // over 200-nit white gives 5. A 250-nit peak over 240-nit white (≈1.04) is raised to 1.23.
+        cb[1] = Math.Max(1.23f, display.PeakNits / sdrWhite);
+        cb[2] = 0.98f;
+        cb[3] = 0f;
+        var context = gpu.Context;
+        // The immediate context is shared with other threads, so every state change and the draw
+        // must run under the device lock, and the lock is always left even if a call throws.
+        multithread.Enter();
+        try
+        {
+            context.UpdateSubresource(cb, constants);
+            context.IASetPrimitiveTopology(PrimitiveTopology.TriangleList);
+            // No input layout and no vertex buffer: the three vertices of the full-screen triangle
+            // come from the vertex shader alone.
+            context.IASetInputLayout(null);
+            context.VSSetShader(vertexShader);
+            context.PSSetShader(pixelShader);
+            context.PSSetShaderResource(0, sourceView);
+            context.PSSetConstantBuffer(0, constants);
+            // The viewport follows the w and h passed in, not the texture size, so they must match
+            // the target for a full-frame result.
+            context.RSSetViewport(new Viewport(0, 0, w, h));
+            context.OMSetRenderTargets(targetView);
+            context.Draw(3, 0);
+            // Unbind the input and output after the draw. A texture left bound in one role would
+            // be unbound by D3D11 when the next stage binds it in the other.
+            context.PSSetShaderResource(0, null);
+            context.OMSetRenderTargets((ID3D11RenderTargetView?)null);
+        }
+        finally { multithread.Leave(); }
+    }
+
+    [DllImport("d3dcompiler_47.dll", CallingConvention = CallingConvention.Winapi,
+        CharSet = CharSet.Ansi)]
+    private static extern unsafe int D3DCompile(byte* data, nuint size, byte* name,
+        nint defines, nint include, byte* entry, byte* target, uint flags1,
+        uint flags2, out nint code, out nint errors);
+
+    public void Dispose()
+    {
+        // Views go before the textures they were made from, and the multithread interface goes
+        // last.
+        inputView?.Dispose(); inputTexture?.Dispose();
+        outputView?.Dispose(); output?.Dispose();
+        constants.Dispose();
+        pixelShader.Dispose(); vertexShader.Dispose(); multithread.Dispose();
+    }
+}
