@@ -1,12 +1,9 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
-using Vortice.Direct2D1;
 using Vortice.Mathematics;
 using Direct3D11 = Vortice.Direct3D11;
-using DirectWrite = Vortice.DirectWrite;
 using DXGI = Vortice.DXGI;
-using D2D = Vortice.Direct2D1;
 
 namespace Replay.Recording;
 
