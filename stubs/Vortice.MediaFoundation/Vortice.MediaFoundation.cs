@@ -32,7 +32,7 @@ public static unsafe class MediaFactory
     private const int Version = 0x00020070;
     private const int StartupFull = 0, StartupLite = 1;
 
-    public static Result MFStartup(bool useLightVersion = false) =>
+    public static Result MFStartup(bool useLightVersion) =>
         NativeMethods.MFStartup(Version, useLightVersion ? StartupLite : StartupFull);
 
     public static IMFAttributes MFCreateAttributes(int initialSize)
@@ -65,9 +65,9 @@ public static unsafe class MediaFactory
         return new IMFSinkWriter(p);
     }
 
-    public static IMFSourceReader MFCreateSourceReaderFromURL(string url, IMFAttributes? attributes = null)
+    public static IMFSourceReader MFCreateSourceReaderFromURL(string url)
     {
-        Com.Check(NativeMethods.MFCreateSourceReaderFromURL(url, Com.Ptr(attributes), out var p));
+        Com.Check(NativeMethods.MFCreateSourceReaderFromURL(url, 0, out var p));
         return new IMFSourceReader(p);
     }
 
