@@ -79,6 +79,30 @@ internal sealed class Gpu : IDisposable
         try { shared = SharedMemory ? 1 : 0; } catch (Exception) { }
     }
 
+    /// <summary>
+    /// The D3D11 texture behind a WinRT Direct3D surface (a capture frame's), through its
+    /// IDirect3DDxgiInterfaceAccess. The caller owns the returned reference.
+    /// </summary>
+    public static unsafe ID3D11Texture2D TextureOf(Windows.Graphics.DirectX.Direct3D11.IDirect3DSurface surface)
+    {
+        nint unknown = WinRT.MarshalInterface<Windows.Graphics.DirectX.Direct3D11.IDirect3DSurface>.FromManaged(surface);
+        try
+        {
+            Native.Check(System.Runtime.InteropServices.Marshal.QueryInterface(unknown, in Native.IID_IDirect3DDxgiInterfaceAccess, out var access), "IDirect3DDxgiInterfaceAccess");
+            try
+            {
+                var iid = Native.IID_ID3D11Texture2D;
+                nint texture;
+                // GetInterface(riid, out object) is the one method after IUnknown's three.
+                var getInterface = (delegate* unmanaged[Stdcall]<nint, Guid*, nint*, int>)(*(nint**)access)[3];
+                Native.Check(getInterface(access, &iid, &texture), "IDirect3DDxgiInterfaceAccess.GetInterface");
+                return new ID3D11Texture2D(texture);
+            }
+            finally { System.Runtime.InteropServices.Marshal.Release(access); }
+        }
+        finally { System.Runtime.InteropServices.Marshal.Release(unknown); }
+    }
+
     // Is the adapter's memory the same the CPU reads (unified memory architecture)?
     public bool SharedMemory => Device.CheckFeatureOptions2().UnifiedMemoryArchitecture;
 

@@ -128,6 +128,87 @@ internal sealed partial class HdrToSdr : IDisposable
         finally { multithread.Leave(); }
     }
 
+    // The vertex shader makes the full-screen triangle from SV_VertexID alone. The pixel shader
+    // reads the scRGB (FP16, linear, 1.0 = 80 nits) texel under the pixel (the viewport matches
+    // the source, and no sampler is bound), scales it to SDR white (cb[0]), rolls the brightest
+    // channel off above the knee (cb[2]) so the highlight ceiling (cb[1]) lands on white, and
+    // writes sRGB-encoded values, as the UNorm BGRA target holds them.
+    private const string Source = """
+        cbuffer Constants : register(b0)
+        {
+            float scale;
+            float ceiling;
+            float knee;
+            float pad;
+        };
+        Texture2D<float4> source : register(t0);
+
+        float4 vs(uint id : SV_VertexID) : SV_Position
+        {
+            float2 uv = float2((id << 1) & 2, id & 2);
+            return float4(uv * float2(2, -2) + float2(-1, 1), 0, 1);
+        }
+
+        float3 ToSrgb(float3 c)
+        {
+            return c <= 0.0031308 ? c * 12.92 : 1.055 * pow(abs(c), 1.0 / 2.4) - 0.055;
+        }
+
+        float4 ps(float4 position : SV_Position) : SV_Target
+        {
+            float3 c = max(source.Load(int3(position.xy, 0)).rgb, 0) * scale;
+            float peak = max(c.r, max(c.g, c.b));
+            if (peak > knee)
+            {
+                // Extended Reinhard over the part above the knee: slope 1 at the knee, and the
+                // ceiling maps to exactly 1. Scaling all three channels keeps the hue.
+                float over = min(peak, ceiling) - knee;
+                float room = 1 - knee;
+                float span = ceiling - knee;
+                float mapped = knee + over * (1 + over * room / (span * span)) / (1 + over / room);
+                c *= mapped / peak;
+            }
+            return float4(ToSrgb(saturate(c)), 1);
+        }
+        """;
+
+    // Compiles one entry point of Source for profile and returns its bytecode; a failure throws
+    // with the compiler's messages.
+    private static unsafe byte[] Compile(string entry, string profile)
+    {
+        var text = System.Text.Encoding.ASCII.GetBytes(Source);
+        var name = System.Text.Encoding.ASCII.GetBytes("HdrToSdr.hlsl\0");
+        var entryName = System.Text.Encoding.ASCII.GetBytes(entry + "\0");
+        var target = System.Text.Encoding.ASCII.GetBytes(profile + "\0");
+        nint code, errors;
+        int hr;
+        fixed (byte* pText = text, pName = name, pEntry = entryName, pTarget = target)
+            // 1 << 15 is D3DCOMPILE_OPTIMIZATION_LEVEL3.
+            hr = D3DCompile(pText, (nuint)text.Length, pName, 0, 0, pEntry, pTarget, 1u << 15, 0, out code, out errors);
+        try
+        {
+            if (hr < 0)
+            {
+                var message = errors != 0 ? Marshal.PtrToStringAnsi(BlobPointer(errors), (int)BlobSize(errors)) : "";
+                throw new COMException($"D3DCompile {entry} ({profile}) failed: {message}", hr);
+            }
+            var bytecode = new byte[(int)BlobSize(code)];
+            Marshal.Copy(BlobPointer(code), bytecode, 0, bytecode.Length);
+            return bytecode;
+        }
+        finally
+        {
+            Native.Release(code);
+            Native.Release(errors);
+        }
+    }
+
+    // ID3DBlob: GetBufferPointer is slot 3 and GetBufferSize slot 4.
+    private static unsafe nint BlobPointer(nint blob) =>
+        ((delegate* unmanaged[Stdcall]<nint, nint>)(*(nint**)blob)[3])(blob);
+    private static unsafe nuint BlobSize(nint blob) =>
+        ((delegate* unmanaged[Stdcall]<nint, nuint>)(*(nint**)blob)[4])(blob);
+
     [DllImport("d3dcompiler_47.dll", CallingConvention = CallingConvention.Winapi,
         CharSet = CharSet.Ansi)]
     private static extern unsafe int D3DCompile(byte* data, nuint size, byte* name,

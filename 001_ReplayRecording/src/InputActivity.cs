@@ -23,6 +23,9 @@ public sealed class InputActivity
     private readonly int[] wheel = new int[18000];       // wheel delta, counted up
     private readonly int[] axes = new int[18000];        // travel, in thousandths
 
+    // The one instance the input hooks feed, shared by every recorder not given its own.
+    public static InputActivity Default { get; } = new();
+
     public InputActivity() => Array.Fill(stamp, -1);
 
     // Each call adds its events to the bucket lagMs before now.

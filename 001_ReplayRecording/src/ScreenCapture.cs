@@ -107,6 +107,28 @@ internal sealed partial class ScreenCapture : IDisposable
         try { session.MinUpdateInterval = TimeSpan.FromTicks(minStepTicks); } catch { }
     }
 
+    /// <summary>
+    /// The capture item for the target's window, or else its monitor, made through the
+    /// IGraphicsCaptureItemInterop of the GraphicsCaptureItem activation factory.
+    /// </summary>
+    private static unsafe GraphicsCaptureItem CreateItem(CaptureTarget target)
+    {
+        var factory = WinRT.ActivationFactory.Get("Windows.Graphics.Capture.GraphicsCaptureItem");
+        Native.Check(Marshal.QueryInterface(factory.ThisPtr, in Native.IID_IGraphicsCaptureItemInterop, out var interop), "IGraphicsCaptureItemInterop");
+        try
+        {
+            var iid = Native.IID_IGraphicsCaptureItem;
+            nint raw;
+            // Slot 3 is CreateForWindow and slot 4 CreateForMonitor, both (handle, riid, out item).
+            var create = ((delegate* unmanaged[Stdcall]<nint, nint, Guid*, nint*, int>*)*(nint*)interop)[target.IsWindow ? 3 : 4];
+            Native.Check(create(interop, target.IsWindow ? target.Window : target.Monitor, &iid, &raw),
+                target.IsWindow ? "CreateForWindow" : "CreateForMonitor");
+            try { return GraphicsCaptureItem.FromAbi(raw); }
+            finally { Marshal.Release(raw); }
+        }
+        finally { Marshal.Release(interop); }
+    }
+
     public void Start()
     {
         // The stall setting is read once per process; the fail count applies to the captures started after it.

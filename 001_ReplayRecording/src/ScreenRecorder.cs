@@ -395,6 +395,20 @@ public sealed partial class ScreenRecorder(
     /// </summary>
     DateTimeOffset UtcOf(long hns) => utcAtQpc + TimeSpan.FromTicks(hns - qpcAtUtc);
 
+    /// <summary>
+    /// Sleeps until untilHns on the clock of Native.NowHns or until the capture publishes a frame,
+    /// whichever comes first. The waitable timer is set relative to now; without it (no
+    /// high-resolution timer on this Windows) the wait's own millisecond timeout, rounded up, stands in.
+    /// </summary>
+    static unsafe void Wait(nint timer, long untilHns, nint frameEvent)
+    {
+        long due = untilHns - Native.NowHns();
+        if (due <= 0) return;
+        nint* handles = stackalloc nint[2] { frameEvent, timer };
+        bool timed = timer != 0 && Native.SetWaitableTimer(timer, -due, 0, 0, 0, false);
+        Native.WaitForMultipleObjects(timed ? 2u : 1u, handles, false, timed ? Native.INFINITE : (uint)((due + 9_999) / 10_000));
+    }
+
     void ClockLoop(SegmentWriter first)
     {
         uint taskIndex = 0;
