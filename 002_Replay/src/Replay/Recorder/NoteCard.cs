@@ -198,7 +198,7 @@ internal sealed class NoteCard : IDisposable
             info.Environment.Remove("REPLAY_RESIDENT");
             info.Environment.Remove("REPLAY_HIDDEN");
             var process = Process.Start(info);
-            ChildJob.Hold(process!);
+            ScreenReplay.ChildJob.Attach(process!);
             return process;
         }
         catch (Exception e)
