@@ -24,7 +24,7 @@ public sealed class HotkeyWindow : NativeWindow, IDisposable
 
     public event Action? Pressed;
 
-    public HotkeyWindow() => CreateHandle(new CreateParams());
+    public HotkeyWindow() => CreateHandle(new CreateParams { Caption = "ScreenReplay hotkey" });
 
     /// <summary>Registers the combination ("Alt+F10"), replacing any earlier one.</summary>
     public bool Register(string hotkey)
@@ -59,7 +59,8 @@ public sealed class HotkeyWindow : NativeWindow, IDisposable
     public void Dispose()
     {
         Unregister();
-        DestroyHandle();
+        try { DestroyHandle(); }
+        catch (InvalidCastException) { }   // Mono's X11 backend takes every window it destroys for a Control's
     }
 
     private static readonly Dictionary<string, uint> Named = new(StringComparer.OrdinalIgnoreCase)

@@ -190,10 +190,10 @@ public sealed class TrayAppContext : ApplicationContext
         if (!_closed)
         {
             _closed = true;
-            _hotkey.Dispose();
             _engine.Dispose();
             _icon.Visible = false;
             _icon.Dispose();
+            _hotkey.Dispose();
         }
         base.ExitThreadCore();
     }
