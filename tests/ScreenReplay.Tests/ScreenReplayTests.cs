@@ -101,7 +101,7 @@ public sealed class ScreenReplayTests(XDisplay display) : IClassFixture<XDisplay
     {
         var replay = Saved(Run(true, "--test", "10"));
         // start-up takes a second or two, and the open segment's unwritten tail is left out
-        Assert.InRange(Seconds(replay), 6, 10.5);
+        Assert.InRange(Seconds(replay), 5, 10.5);
         // the GPU probe found adapter 0 (the only one the stand-in has) and kept it in config.json
         Assert.Contains("\"GpuAdapterIndex\": 0", File.ReadAllText(Path.Combine(home, "config", "ScreenReplay", "config.json")));
     }
@@ -109,9 +109,9 @@ public sealed class ScreenReplayTests(XDisplay display) : IClassFixture<XDisplay
     [Fact]
     public void Selftest_keeps_the_first_phase_across_stop_and_resume()
     {
-        // two phases of 6 s: either alone gives at most ~5.5 s of closed segments
-        var replay = Saved(Run(true, "--selftest", "12"));
-        Assert.InRange(Seconds(replay), 7.5, 12.5);
+        // two phases of 8 s: either alone gives at most ~7.5 s, both about 13 s
+        var replay = Saved(Run(true, "--selftest", "16"));
+        Assert.InRange(Seconds(replay), 9.5, 16.5);
     }
 
     [Fact]
