@@ -39,7 +39,7 @@ internal sealed unsafe class VideoEncoder : IDisposable
     readonly object gate = new();
     /// <summary>Frames the transform has asked for and not yet been given.</summary>
     int wanted;
-    bool draining, afterDrain, ended;
+    bool draining, drained, afterDrain, ended;
     Exception? fault;
     /// <summary>Serialises the calls into the transform from the frame, event and segment threads.</summary>
     readonly object calls = new();
@@ -268,6 +268,7 @@ internal sealed unsafe class VideoEncoder : IDisposable
         {
             if (ended || fault is not null || draining) return;
             draining = true;
+            drained = false;
         }
         int hr;
         lock (calls) hr = Message(CommandDrain, inputId);
@@ -281,7 +282,7 @@ internal sealed unsafe class VideoEncoder : IDisposable
                 return;
             }
             long until = Stopwatch.GetTimestamp() + 2 * Stopwatch.Frequency;
-            while (draining && fault is null && !ended)
+            while (!drained && fault is null && !ended)
             {
                 int left = MillisecondsUntil(until);
                 if (left <= 0) break;
@@ -325,7 +326,7 @@ internal sealed unsafe class VideoEncoder : IDisposable
                 else if (type == HaveOutput)
                     Output();
                 else if (type == DrainComplete)
-                    lock (gate) { draining = false; Monitor.PulseAll(gate); }
+                    lock (gate) { drained = true; Monitor.PulseAll(gate); }
             }
             catch (Exception e) { Fail(e); }
             finally { Native.Release(ev); }
