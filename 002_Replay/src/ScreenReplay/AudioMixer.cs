@@ -198,7 +198,7 @@ public sealed class AudioMixer : IDisposable
     {
         mic.Gain = new VolumeSampleProvider(BuildChain(mic.Buffer, OutputFormat, _mono));
         mic.Chain = mic.Gain;
-        ApplyGain();
+        mic.Gain.Volume = _muted ? 0f : (float)_gain;   // a mic being opened is not _mic yet
     }
 
     private void ApplyGain()

@@ -98,6 +98,7 @@ public sealed class HotkeyWindow : NativeWindow, IDisposable
     private static bool TryParseKey(string key, out uint vk)
     {
         vk = 0;
+        if (key.Length == 0) return false;   // "Alt+" or "Ctrl++": an empty part is no key
         if (key.Length == 1)
         {
             char c = char.ToUpperInvariant(key[0]);

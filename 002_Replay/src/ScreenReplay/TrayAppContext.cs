@@ -101,6 +101,7 @@ public sealed class TrayAppContext : ApplicationContext
         var text = "ScreenReplay: " + status;
         _icon.Text = text.Length > 63 ? text.Substring(0, 63) : text;   // NotifyIcon's limit
         _pauseItem.Text = _engine.IsRunning ? "Pause recording" : "Resume recording";
+        if (status == "Recording") _engine.SetMicMuted(_muted);   // a restarted engine makes a new, unmuted mixer
         if (status == "Error")
             Notify("ScreenReplay stopped recording", _engine.LastError ?? "ffmpeg keeps failing; see the log in " + Config.LogDir, ToolTipIcon.Error);
     }
