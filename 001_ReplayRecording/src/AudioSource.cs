@@ -126,8 +126,8 @@ internal sealed unsafe partial class AudioSource : IDisposable
             Native.Release(operation);
             CompletionHandler.Release(handler);
             // An activation still running keeps the event, so its late signal can't reach a handle
-            // reused since.
-            if (completed) Native.CloseHandle(done);
+            // reused since; one that never started (no operation) has nothing left to signal it.
+            if (completed || operation == 0) Native.CloseHandle(done);
         }
     }
 
