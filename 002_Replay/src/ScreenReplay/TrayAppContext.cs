@@ -140,8 +140,7 @@ public sealed class TrayAppContext : ApplicationContext
         _cfg.CaptureMic = !_cfg.CaptureMic;
         _micItem.Checked = _cfg.CaptureMic;
         _cfg.Save();
-        _engine.ReconfigureMic(_cfg.CaptureMic, _cfg.MicDevice);
-        _engine.SetMicMuted(_muted);
+        _engine.ReconfigureMic(_cfg.CaptureMic, _cfg.MicDevice);   // the mixer keeps its mute for the new mic
     }
 
     private void ToggleMute()
