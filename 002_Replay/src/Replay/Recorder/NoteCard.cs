@@ -109,6 +109,9 @@ internal sealed class NoteCard : IDisposable
         {
             if (disposed)
                 return false;
+            // The running app is looked for while the card of its own is still known, so that
+            // card, dying below, is not taken for it.
+            var app = findReplay();
             // One card at a time: a card of its own already showing goes
             // first.
             Kill(shown);
@@ -122,7 +125,7 @@ internal sealed class NoteCard : IDisposable
             asked = (mode, path, text, warning);
             Write();
             // A successful post only means the message was queued, not that the card appeared.
-            if (findReplay() is { Window: not 0 } found && PostMessageW(found.Window, CardAsk, 0, 0))
+            if (app is { Window: not 0 } found && PostMessageW(found.Window, CardAsk, 0, 0))
             {
                 shownInProcess = true;
                 log($"note card: {mode} shown (in-process), pid {found.Pid}");
