@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using NAudio.CoreAudioApi;
@@ -9,13 +10,17 @@ namespace ScreenReplay;
 
 /// <summary>
 /// Captures the system sound (WASAPI loopback of the default output) and, when asked, a microphone
-/// (WASAPI capture), and mixes them into 48 kHz float stereo blocks for BlockReady. Blocks follow
-/// the devices' own data: when nothing arrives (an idle loopback device) no block is raised, and
-/// the engine's pipe writer pads the gap with silence. The mic has its own gain, mute and mono.
+/// (WASAPI capture), and mixes them into 48 kHz float stereo blocks for BlockReady, at the clock's
+/// pace. A source with nothing (an idle loopback device) is padded with silence; when no source has
+/// anything no block is raised, and the engine's pipe writer pads the gap with silence. The mic has
+/// its own gain, mute and mono.
 /// </summary>
 public sealed class AudioMixer : IDisposable
 {
     private const int PumpMs = 10;
+    /// <summary>What a source holds before it joins the mix: more than the loopback capture's 50 ms
+    /// bursts, so its next burst arrives before what it holds runs out.</summary>
+    private const int HoldBackMs = 100;
 
     private sealed class Source
     {
@@ -24,6 +29,7 @@ public sealed class AudioMixer : IDisposable
         public ISampleProvider Chain = null!;
         public VolumeSampleProvider? Gain;          // mic only
         public float[] Scratch = Array.Empty<float>();
+        public bool Flowing;                        // in the mix until it runs dry
     }
 
     private readonly object _gate = new();
@@ -97,7 +103,7 @@ public sealed class AudioMixer : IDisposable
             _mono = cfg.MicMono;
             if (_mic is not null) Rechain(_mic);
             _system?.Capture.StartRecording();
-            _mic?.Capture.StartRecording();
+            StartMic();
             _pump = new Thread(PumpLoop) { IsBackground = true, Name = "audio-mixer" };
             _pump.Start();
         }
@@ -135,7 +141,20 @@ public sealed class AudioMixer : IDisposable
             _mic = null;
             if (!enabled) { _log("audio: microphone off"); return; }
             _mic = OpenMic(device);
-            if (_begun) _mic?.Capture.StartRecording();
+            if (_begun) StartMic();
+        }
+    }
+
+    /// <summary>WASAPI sets the device up here, so a busy or unplugged mic throws now; it is
+    /// dropped and the system sound goes on without it.</summary>
+    private void StartMic()
+    {
+        try { _mic?.Capture.StartRecording(); }
+        catch (Exception ex)
+        {
+            _log("audio: microphone unavailable: " + ex.Message);
+            Close(_mic);
+            _mic = null;
         }
     }
 
@@ -180,7 +199,7 @@ public sealed class AudioMixer : IDisposable
 
     private Source Open(IWaveIn capture, bool mic)
     {
-        var buffer = new BufferedWaveProvider(Plain(capture.WaveFormat))
+        var buffer = new BufferedWaveProvider(capture.WaveFormat)
         {
             BufferDuration = TimeSpan.FromSeconds(2),
             DiscardOnBufferOverflow = true,
@@ -206,18 +225,6 @@ public sealed class AudioMixer : IDisposable
         if (_mic?.Gain is { } g) g.Volume = _muted ? 0f : (float)_gain;
     }
 
-    /// <summary>WASAPI hands out WAVE_FORMAT_EXTENSIBLE; the sample converters want the plain tag.</summary>
-    private static WaveFormat Plain(WaveFormat f)
-    {
-        if (f is WaveFormatExtensible x)
-        {
-            if (x.SubFormat == NAudio.Dmo.AudioMediaSubtypes.MEDIASUBTYPE_IEEE_FLOAT)
-                return WaveFormat.CreateIeeeFloatWaveFormat(f.SampleRate, f.Channels);
-            return new WaveFormat(f.SampleRate, f.BitsPerSample, f.Channels);
-        }
-        return f;
-    }
-
     private static void Close(Source? src)
     {
         if (src is null) return;
@@ -225,12 +232,14 @@ public sealed class AudioMixer : IDisposable
         try { src.Capture.Dispose(); } catch { }
     }
 
-    /// <summary>Every 10 ms mixes what the sources hold: as many frames as the fullest source has,
-    /// less 10 ms kept back for the resampler, the others padded with silence.</summary>
+    /// <summary>Every 10 ms mixes the frames the clock has passed since the last block. A source
+    /// joins the mix once it holds HoldBackMs and leaves it when it runs dry; one out of the mix is
+    /// silence. While no source is in the mix that time passes with no block.</summary>
     private void PumpLoop()
     {
         int rate = OutputFormat.SampleRate;
-        int reserve = rate * PumpMs / 1000;
+        long done = 0;   // frames of the clock already mixed or passed over
+        var clock = Stopwatch.StartNew();
         var mix = Array.Empty<float>();
         while (!_stopping)
         {
@@ -238,11 +247,15 @@ public sealed class AudioMixer : IDisposable
             byte[] block;
             lock (_gate)
             {
+                long due = (long)(clock.Elapsed.TotalSeconds * rate) - done;
                 var sources = new[] { _system, _mic }.Where(s => s is not null).Select(s => s!).ToArray();
-                if (sources.Length == 0) continue;
-                int frames = sources.Max(s => (int)(s.Buffer.BufferedDuration.TotalSeconds * rate)) - reserve;
+                foreach (var s in sources)
+                    s.Flowing = s.Buffer.BufferedBytes > 0 && (s.Flowing || s.Buffer.BufferedDuration.TotalMilliseconds >= HoldBackMs);
+                sources = sources.Where(s => s.Flowing).ToArray();
+                if (sources.Length == 0) { done += due; continue; }
+                int frames = (int)Math.Min(due, rate / 2);
                 if (frames <= 0) continue;
-                frames = Math.Min(frames, rate / 2);
+                done += frames;
                 int n = frames * 2;
                 if (mix.Length < n) mix = new float[n];
                 Array.Clear(mix, 0, n);
