@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Threading;
 using System.Threading.Tasks;
@@ -9,8 +8,8 @@ namespace ScreenReplay;
 
 /// <summary>
 /// The tray icon: starts the engine, shows its status in the tooltip and offers its actions in the
-/// icon's menu (save replay, pause/resume, microphone settings, open the replay folder, exit). The
-/// save hotkey goes through HotkeyWindow; where it can't be registered the menu still saves.
+/// icon's menu (save replay, pause/resume, microphone settings, exit). The save hotkey goes through
+/// HotkeyWindow; where it can't be registered the menu still saves.
 /// </summary>
 public sealed class TrayAppContext : ApplicationContext
 {
@@ -65,7 +64,6 @@ public sealed class TrayAppContext : ApplicationContext
         micMenu.DropDownItems.AddRange(new ToolStripItem[] { _micItem, _muteItem, _monoItem, _gainItem });
         menu.Items.Add(micMenu);
 
-        menu.Items.Add(new ToolStripMenuItem("Open replay folder", null, (_, _) => OpenFolder()));
         menu.Items.Add(new ToolStripSeparator());
         menu.Items.Add(new ToolStripMenuItem("Exit", null, (_, _) => ExitThread()));
 
@@ -76,8 +74,6 @@ public sealed class TrayAppContext : ApplicationContext
             ContextMenuStrip = menu,
             Visible = true,
         };
-        _icon.DoubleClick += (_, _) => SaveReplay();
-        _icon.BalloonTipClicked += (_, _) => OpenFolder();
 
         _engine = new RecorderEngine(cfg, ffmpeg);
         _engine.StatusChanged += s => _ui.Post(_ => ShowStatus(s), null);
@@ -165,19 +161,6 @@ public sealed class TrayAppContext : ApplicationContext
             item.Checked = item.Text == $"{gain * 100:0}%";
         _cfg.Save();
         _engine.SetMicGain(gain);
-    }
-
-    private void OpenFolder()
-    {
-        try
-        {
-            System.IO.Directory.CreateDirectory(_cfg.OutputDirectory);
-            Process.Start(new ProcessStartInfo(_cfg.OutputDirectory) { UseShellExecute = true })?.Dispose();
-        }
-        catch (Exception ex)
-        {
-            Notify("Could not open the replay folder", ex.Message, ToolTipIcon.Warning);
-        }
     }
 
     private void Notify(string title, string text, ToolTipIcon icon)
