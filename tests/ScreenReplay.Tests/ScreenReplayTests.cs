@@ -115,6 +115,26 @@ public sealed class ScreenReplayTests(XDisplay display) : IClassFixture<XDisplay
     }
 
     [Fact]
+    public void Test_stops_the_engine_when_the_restart_cannot_launch_ffmpeg()
+    {
+        // an ffmpeg.exe whose recording run dies at once and leaves it unlaunchable for the restart
+        var ffmpeg = Path.Combine(home, "ffmpeg.exe");
+        File.WriteAllText(ffmpeg, "#!/bin/sh\ncase \" $* \" in *\" -f segment \"*) chmod -x \"$0\"; exit 1;; esac\n"
+            + "exec '" + Path.Combine(Root, "stubs", "ffmpeg.exe") + "' \"$@\"\n");
+        File.SetUnixFileMode(ffmpeg, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Directory.CreateDirectory(Path.Combine(home, "config", "ScreenReplay"));
+        File.WriteAllText(Path.Combine(home, "config", "ScreenReplay", "config.json"),
+            "{\"FfmpegPath\": \"" + ffmpeg + "\", \"GpuAdapterIndex\": 0}");
+
+        // the restart comes 7 s after the quick death; the save then finds no video
+        Assert.StartsWith("FAIL ", Run(true, "--test", "10"));
+        var log = File.ReadAllText(Path.Combine(home, "data", "ScreenReplay", "logs", "engine.log"));
+        Assert.Contains("restart failed", log);
+        // the failed restart left the engine stopped, so the test's Stop found nothing to tear down
+        Assert.DoesNotContain("Stop(): tearing down", log);
+    }
+
+    [Fact]
     public void Test_without_ffmpeg_answers_fail()
     {
         Assert.StartsWith("FAIL System.Exception: ffmpeg.exe not found", Run(false, "--test", "1"));

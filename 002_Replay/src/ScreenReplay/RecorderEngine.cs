@@ -84,11 +84,12 @@ public sealed class RecorderEngine : IDisposable
             }
             catch (Exception ex)
             {
-                // Failing to launch rolls back the audio setup and the running flag before
+                // Failing to launch rolls back the audio setup, the running flag and the log before
                 // rethrowing, so a later Start can try again from scratch.
                 Log("start failed: " + ex.Message);
                 TearDownAudioLocked();
                 _running = false;
+                CloseLog();
                 throw;
             }
         }
@@ -529,6 +530,7 @@ public sealed class RecorderEngine : IDisposable
         Task.Delay(delay).ContinueWith(_ =>
         {
             try { dead?.Dispose(); } catch { }
+            var status = "Recording";
             lock (_lock)
             {
                 // The restart is skipped if Stop ran during the delay, or if something else has
@@ -540,11 +542,16 @@ public sealed class RecorderEngine : IDisposable
                 }
                 catch (Exception ex)
                 {
+                    // A failed restart rolls back as a failed Start does, so the engine shows as
+                    // stopped and resuming it tries again from scratch.
                     Log("restart failed: " + ex.Message);
-                    return;
+                    TearDownAudioLocked();
+                    _running = false;
+                    CloseLog();
+                    status = "Error";
                 }
             }
-            StatusChanged?.Invoke("Recording");
+            StatusChanged?.Invoke(status);
         });
     }
 
