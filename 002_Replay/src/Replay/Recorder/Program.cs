@@ -74,8 +74,9 @@ internal static class Program
                 return false;
             try
             {
-                content = File.ReadAllText(path).Trim();
+                var text = File.ReadAllText(path).Trim();
                 File.Delete(path);
+                content = text;
                 return true;
             }
             catch (FileNotFoundException)

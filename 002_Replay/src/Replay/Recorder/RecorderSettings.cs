@@ -70,11 +70,12 @@ internal sealed record RecorderSettings(
       {
         try
         {
-          // The file is checked again after parsing so the cache key describes what was actually
-          // read; if this check fails, the earlier key is kept.
+          // The file is checked again after parsing: when it was rewritten meanwhile, what was
+          // read may be either version, so nothing is cached and the next call parses again. If
+          // this check fails, the earlier key is kept.
           var info = new FileInfo(path);
-          write = info.Exists ? info.LastWriteTimeUtc : write;
-          length = info.Exists ? info.Length : length;
+          if (!info.Exists || info.LastWriteTimeUtc != write || info.Length != length)
+            return settings;
         }
         catch (Exception) { }
         cached = (path, write, length, settings);
