@@ -90,7 +90,6 @@ internal sealed partial class ScreenCapture : IDisposable
         minStepTicks = TimeSpan.TicksPerSecond / 2 / Math.Max(1, frameRate);
         if (int.TryParse(Environment.GetEnvironmentVariable("REPLAY_TEST_MINSTEP"), out var pct) && pct >= 0)
             minStepTicks = (long)TimeSpan.TicksPerSecond * pct / 100 / Math.Max(1, frameRate);
-        FrameEvent = Native.CreateEvent(nint.Zero, false, false, nint.Zero);
         // Request the raw format, not sRGB.
         poolFormat = hdr ? DirectXPixelFormat.R16G16B16A16Float : DirectXPixelFormat.B8G8R8A8UIntNormalized;
         item = CreateItem(target);
@@ -105,6 +104,9 @@ internal sealed partial class ScreenCapture : IDisposable
         // These properties throw on systems that lack them; capture still works without them.
         try { session.IsBorderRequired = false; } catch { }
         try { session.MinUpdateInterval = TimeSpan.FromTicks(minStepTicks); } catch { }
+        // Made last, so a target that closed before the item, pool or session could be made
+        // leaves no handle behind; frames only arrive once Start is called.
+        FrameEvent = Native.CreateEvent(nint.Zero, false, false, nint.Zero);
     }
 
     /// <summary>

@@ -237,7 +237,7 @@ public sealed partial class ScreenRecorder(
                         {
                             int reason = gpu?.DeviceRemovedReason ?? 0;
                             Report("warning", "capture.restarting",
-                                $"renewed capture stalled again without producing live frames (frames={current.Frames}, noFrame={(nowHns - stall.LastFrameAt) / 1e7:0.1}s, deviceRemoved=0x{reason:X8}): restarting recorder");
+                                $"renewed capture stalled again without producing live frames (frames={current.Frames}, noFrame={(nowHns - stall.LastFrameAt) / 1e7:0.0}s, deviceRemoved=0x{reason:X8}): restarting recorder");
                             faultOnStop = new CaptureStalledException("the capture stalled again after renewal");
                             stopAsked = true;
                             // Setting stopAsked also ends the clock thread, which then closes the
@@ -248,7 +248,7 @@ public sealed partial class ScreenRecorder(
                         {
                             int reason = gpu?.DeviceRemovedReason ?? 0;
                             string cause = screenHns >= inputHns ? "fg/desktop" : "input";
-                            renewReason = $"no new frame in {(nowHns - stall.LastFrameAt) / 1e7:0.1} s though {cause} changed {(nowHns - stall.PokedSince) / 1e7:0.1} s ago (frames={current.Frames}, streak={stall.StallStreak}, deviceRemoved=0x{reason:X8})";
+                            renewReason = $"no new frame in {(nowHns - stall.LastFrameAt) / 1e7:0.0} s though {cause} changed {(nowHns - stall.PokedSince) / 1e7:0.0} s ago (frames={current.Frames}, streak={stall.StallStreak}, deviceRemoved=0x{reason:X8})";
                             renewStartedStall = true;
                         }
                     }
@@ -632,9 +632,11 @@ public sealed partial class ScreenRecorder(
         TearDown();
         Report("info", "recorder.stopped", fault is null ? "stopped" : "stopped on an error");
         IsRunning = false;
+        // A fault is reported only when the caller did not ask for the stop itself. The flag is
+        // read before the stop completes, since the caller's StopAsync clears it once it resumes.
+        bool askedByCaller = stopRequestedByCaller;
         stopped?.TrySetResult();
-        // A fault is reported only when the caller did not ask for the stop itself.
-        if (fault is not null && !stopRequestedByCaller)
+        if (fault is not null && !askedByCaller)
             Faulted?.Invoke(this, fault);
     }
 
@@ -685,7 +687,7 @@ public sealed partial class ScreenRecorder(
                         try
                         {
                             open.Writer.PadAudio(open.AudioEnd - open.AudioStart);
-                            Report("info", "audio.padded", $"the sound was {lateBy / 48000} s late: silence in its place");
+                            Report("info", "audio.padded", $"the sound was {lateBy / 48000.0:0.0} s late: silence in its place");
                         }
                         catch (Exception e) { Report("warning", "audio.writeFailed", e.Message); }
                     }

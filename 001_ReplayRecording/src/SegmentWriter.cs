@@ -278,7 +278,13 @@ internal sealed class SegmentWriter : IDisposable
                 long gap = Math.Min(at - audioWritten, 48_000L * 60);
                 WriteSilence(gap);
                 if (at > audioWritten)
-                    audioWritten = at; // capped: rejoin the clock instead of padding forever
+                {
+                    // capped: rejoin the clock instead of padding forever, the skipped frames
+                    // still counted as silent so the levels stay on the video's timeline
+                    for (long i = audioWritten; i < at; i++)
+                        Level(null, 0, 0);
+                    audioWritten = at;
+                }
             }
             // Frames already covered by earlier audio are dropped, so overlapping batches are
             // never written twice.
